@@ -8,6 +8,7 @@
  */
 using System;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Hearthstone
@@ -452,6 +453,63 @@ namespace Hearthstone
                     Quaternion.identity
                 );
             }
+        }
+    }
+
+    // ── Harmony Hooks ───────────────────────────────────────────────────────
+
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UseItem))]
+    internal static class Humanoid_UseItem_Patch
+    {
+        /// <summary>
+        /// Using a hearthstone starts the cast instead of the game's own use; other items stay the
+        /// game's.
+        /// </summary>
+        private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
+        {
+            if (!HearthstoneItem.IsHearthstone(item))
+                return true;
+            HearthstoneCaster.TryBegin(__instance as Player, item);
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), nameof(Player.UpdateActionQueue))]
+    internal static class Player_UpdateActionQueue_Patch
+    {
+        /// <summary>
+        /// Skips the game's own step while the cast heads the queue.
+        /// </summary>
+        private static bool Prefix(Player __instance, float dt) =>
+            !HearthstoneCaster.TryUpdateActionQueue(__instance, dt);
+    }
+
+    [HarmonyPatch(typeof(Player), nameof(Player.Update))]
+    internal static class Player_Update_Patch
+    {
+        private static void Postfix(Player __instance) => HearthstoneCaster.Update(__instance, Time.deltaTime);
+    }
+
+    [HarmonyPatch(typeof(Hud), nameof(Hud.UpdateActionProgress))]
+    internal static class Hud_UpdateActionProgress_Patch
+    {
+        private static void Postfix(Player player) => HearthstoneCaster.EnsureActionBarVisible(player);
+    }
+
+    [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+    internal static class Character_Damage_Patch
+    {
+        /// <summary>
+        /// Damage to the local player ends a running cast with a message when CancelOnDamage is on.
+        /// </summary>
+        private static void Postfix(Character __instance)
+        {
+            if (
+                HearthstoneConfig.CancelOnDamage.Value
+                && __instance == Player.m_localPlayer
+                && HearthstoneCaster.IsCasting
+            )
+                HearthstoneCaster.Cancel(Player.m_localPlayer, true);
         }
     }
 }

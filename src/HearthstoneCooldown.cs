@@ -13,7 +13,12 @@ namespace Hearthstone
         /// <summary>
         /// The expiry is stored under this key as DateTime ticks in invariant-culture text.
         /// </summary>
-        private const string CooldownUntilKey = "valheimoverhaul.hearthstone.cooldownUntil";
+        private const string CooldownUntilKey = PluginGuid + ".cooldownUntil";
+
+        /// <summary>
+        /// The plug-in's GUID, under which Plugin registers; the cooldown key starts with it.
+        /// </summary>
+        internal const string PluginGuid = "valheimoverhaul.hearthstone";
 
         /// <summary>
         /// Missing, empty or unparsable data counts as no cooldown, and an expired entry is deleted

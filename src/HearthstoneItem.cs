@@ -810,4 +810,17 @@ namespace Hearthstone
             HearthstoneItem.EnsureAvailable(__instance, available);
         }
     }
+
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip))]
+    internal static class ItemData_GetTooltip_Patch
+    {
+        /// <summary>
+        /// A hearthstone's tooltip shows its uses and cooldown in place of the game's text.
+        /// </summary>
+        private static void Postfix(ItemDrop.ItemData item, ref string __result)
+        {
+            if (HearthstoneItem.IsHearthstone(item))
+                __result = HearthstoneItem.BuildTooltip(item);
+        }
+    }
 }
