@@ -40,7 +40,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Copies the GameObject and its components; serializable class fields of a component,
-        /// such as an ItemDrop's item data, are copied too, so the copy owns its own.
+        /// such as an ItemDrop's item data, are copied one level deep, so the copy owns its own.
         /// </summary>
         public static GameObject Instantiate(GameObject original)
         {
@@ -55,7 +55,8 @@ namespace UnityEngine
                 {
                     object value = field.GetValue(clone);
                     if (value != null && field.FieldType.IsClass && field.FieldType.IsSerializable
-                        && field.FieldType != typeof(string) && !typeof(Object).IsAssignableFrom(field.FieldType))
+                        && !field.FieldType.IsGenericType && field.FieldType != typeof(string)
+                        && !typeof(Object).IsAssignableFrom(field.FieldType))
                         field.SetValue(clone, CloneMethod.Invoke(value, null));
                 }
                 clone.gameObject = copy;
