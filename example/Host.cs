@@ -151,7 +151,7 @@ namespace Example
                         ItemDrop.ItemData shown = FirstStone(inventory);
                         Console.WriteLine(shown == null
                             ? "You carry no hearthstone."
-                            : Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(shown, shown.m_quality, false)));
+                            : Localize(ItemDrop.ItemData.GetTooltip(shown, shown.m_quality, false)));
                         break;
                     case "wait":
                         int frames = (int)Math.Round(Number(words[1]) / FrameSeconds);

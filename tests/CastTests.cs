@@ -39,10 +39,10 @@ namespace Hearthstone.Tests
             ItemDrop.ItemData stone = StoneWithBed(player);
 
             TestWorld.Use(player, stone);
-            TestWorld.Wait(0.5f);
+            Host.Run("wait 0.5");
             Assert.True(Hud.instance.m_actionBarRoot.activeSelf);
             Assert.NotEqual(Bed, player.transform.position);
-            TestWorld.Wait(0.7f);
+            Host.Run("wait 0.7");
 
             Assert.Equal(Bed, player.transform.position);
             Assert.Equal(9f, stone.m_durability);
@@ -66,7 +66,7 @@ namespace Hearthstone.Tests
             Host.Run(input);
             Assert.True(HearthstoneCaster.IsCasting);
 
-            TestWorld.Wait(0.4f);
+            Host.Run("wait 0.4");
             string printed = TestWorld.Output(() => Host.Run(input));
             Assert.False(HearthstoneCaster.IsCasting);
             Assert.Empty(player.m_actionQueue);
@@ -88,7 +88,7 @@ namespace Hearthstone.Tests
             string printed = TestWorld.Output(() => player.Damage(new HitData { m_damage = 5f }));
             Assert.False(HearthstoneCaster.IsCasting);
             Assert.Contains("Hearthstone cancelled.", printed);
-            TestWorld.Wait(1.2f);
+            Host.Run("wait 1.2");
             Assert.Equal(10f, stone.m_durability);
             Assert.NotEqual(Bed, player.transform.position);
         }
@@ -100,7 +100,7 @@ namespace Hearthstone.Tests
             TestWorld.Use(player, StoneWithBed(player));
 
             Host.Run("drop Hearthstone");
-            TestWorld.Wait(1.2f);
+            Host.Run("wait 1.2");
 
             Assert.False(HearthstoneCaster.IsCasting);
             Assert.NotEqual(Bed, player.transform.position);
@@ -131,7 +131,7 @@ namespace Hearthstone.Tests
             player.transform.position = Bed;
 
             TestWorld.Use(player, TestWorld.GiveStone(player));
-            TestWorld.Wait(1.2f);
+            Host.Run("wait 1.2");
 
             Assert.Equal(Game.instance.GetPlayerProfile().GetHomePoint(), player.transform.position);
         }
@@ -144,7 +144,7 @@ namespace Hearthstone.Tests
             stone.m_durability = 1f;
 
             TestWorld.Use(player, stone);
-            TestWorld.Wait(1.2f);
+            Host.Run("wait 1.2");
 
             Assert.Equal(Bed, player.transform.position);
             Assert.DoesNotContain(stone, player.GetInventory().GetAllItems());

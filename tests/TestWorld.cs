@@ -69,11 +69,5 @@ namespace Hearthstone.Tests
         }
 
         internal static void Use(Player player, ItemDrop.ItemData item) => player.UseItem(player.GetInventory(), item, true);
-
-        internal static void Wait(float seconds)
-        {
-            for (float t = 0f; t < seconds; t += Host.FrameSeconds)
-                Host.Frame();
-        }
     }
 }
