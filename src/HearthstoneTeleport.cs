@@ -77,7 +77,7 @@ namespace Hearthstone
         {
             if (!TryGetDestination(player, out Vector3 destination, out string destFail))
             {
-                if (!string.IsNullOrEmpty(destFail))
+                if (player != null && !string.IsNullOrEmpty(destFail))
                     player.Message(MessageHud.MessageType.Center, destFail);
                 return false;
             }
