@@ -38,7 +38,7 @@ namespace Hearthstone.Tests
             Player player = TestWorld.Boot();
             ItemDrop.ItemData stone = StoneWithBed(player);
 
-            TestWorld.Use(player, stone);
+            Host.Run("use");
             Host.Run("wait 0.5");
             Assert.True(Hud.instance.m_actionBarRoot.activeSelf);
             Assert.NotEqual(Bed, player.transform.position);
@@ -49,7 +49,7 @@ namespace Hearthstone.Tests
             Assert.True(HearthstoneCooldown.IsOnCooldown(player, out float left));
             Assert.InRange(left, 419f, 420f);
 
-            TestWorld.Use(player, stone);
+            Host.Run("use");
             Assert.False(HearthstoneCaster.IsCasting);
             Assert.Empty(player.m_actionQueue);
         }
@@ -61,7 +61,8 @@ namespace Hearthstone.Tests
         public void InputCancelsWithAMessageOnlyAfterTheGracePeriod(string input)
         {
             Player player = TestWorld.Boot();
-            TestWorld.Use(player, StoneWithBed(player));
+            StoneWithBed(player);
+            Host.Run("use");
 
             Host.Run(input);
             Assert.True(HearthstoneCaster.IsCasting);
@@ -78,7 +79,7 @@ namespace Hearthstone.Tests
         {
             Player player = TestWorld.Boot();
             ItemDrop.ItemData stone = StoneWithBed(player);
-            TestWorld.Use(player, stone);
+            Host.Run("use");
 
             HearthstoneConfig.CancelOnDamage.Value = false;
             player.Damage(new HitData { m_damage = 5f });
@@ -97,7 +98,8 @@ namespace Hearthstone.Tests
         public void DroppingTheStoneCancels()
         {
             Player player = TestWorld.Boot();
-            TestWorld.Use(player, StoneWithBed(player));
+            StoneWithBed(player);
+            Host.Run("use");
 
             Host.Run("drop Hearthstone");
             Host.Run("wait 1.2");
@@ -111,15 +113,15 @@ namespace Hearthstone.Tests
         {
             Player player = TestWorld.Boot();
             ItemDrop.ItemData stone = TestWorld.GiveStone(player);
-            Assert.Contains("You have no bed to return to.", TestWorld.Output(() => TestWorld.Use(player, stone)));
+            Assert.Contains("You have no bed to return to.", TestWorld.Output(() => Host.Run("use")));
 
             Game.instance.GetPlayerProfile().SetCustomSpawnPoint(Bed);
             stone.m_crafterID = 999L;
-            Assert.Contains("This hearthstone is bound to someone else.", TestWorld.Output(() => TestWorld.Use(player, stone)));
+            Assert.Contains("This hearthstone is bound to someone else.", TestWorld.Output(() => Host.Run("use")));
 
             stone.m_crafterID = player.GetPlayerID();
             Host.Run("pickup CopperOre");
-            Assert.Contains("Something you carry can't be teleported.", TestWorld.Output(() => TestWorld.Use(player, stone)));
+            Assert.Contains("Something you carry can't be teleported.", TestWorld.Output(() => Host.Run("use")));
             Assert.False(HearthstoneCaster.IsCasting);
         }
 
@@ -130,7 +132,8 @@ namespace Hearthstone.Tests
             HearthstoneConfig.RequireBoundBed.Value = false;
             player.transform.position = Bed;
 
-            TestWorld.Use(player, TestWorld.GiveStone(player));
+            TestWorld.GiveStone(player);
+            Host.Run("use");
             Host.Run("wait 1.2");
 
             Assert.Equal(Game.instance.GetPlayerProfile().GetHomePoint(), player.transform.position);
@@ -143,7 +146,7 @@ namespace Hearthstone.Tests
             ItemDrop.ItemData stone = StoneWithBed(player);
             stone.m_durability = 1f;
 
-            TestWorld.Use(player, stone);
+            Host.Run("use");
             Host.Run("wait 1.2");
 
             Assert.Equal(Bed, player.transform.position);

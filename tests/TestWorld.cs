@@ -67,7 +67,5 @@ namespace Hearthstone.Tests
             Terminal.TryRunCommand("hearthstone");
             return player.GetInventory().GetAllItems().LastOrDefault(HearthstoneItem.IsHearthstone);
         }
-
-        internal static void Use(Player player, ItemDrop.ItemData item) => player.UseItem(player.GetInventory(), item, true);
     }
 }
