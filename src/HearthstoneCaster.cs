@@ -6,8 +6,6 @@
  * Alongside it, Update cancels on death, item loss or movement and replays the pulse, and
  * EnsureActionBarVisible keeps the progress bar shown.
  */
-using System;
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -67,7 +65,7 @@ namespace Hearthstone
             if (
                 !HearthstoneTeleport.TryGetDestination(
                     player,
-                    out var destination,
+                    out _,
                     out var restrictReason
                 )
             )

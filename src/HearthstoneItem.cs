@@ -11,7 +11,6 @@
 using System;
 using System.Reflection;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -4,8 +4,6 @@
  * TryTeleport runs the destination check, the inventory check and the move in that order,
  * returning false at the first failure.
  */
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Hearthstone

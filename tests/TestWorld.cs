@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Example;
-using Hearthstone;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
