@@ -55,10 +55,10 @@ namespace Hearthstone
         internal static int CountInInventory(Player player)
         {
             if (player?.GetInventory() == null) return 0;
-            int n = 0;
-            foreach (ItemDrop.ItemData i in player.GetInventory().GetAllItems())
-                if (IsHearthstone(i)) n++;
-            return n;
+            int count = 0;
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                if (IsHearthstone(item)) count++;
+            return count;
         }
 
         /// <summary>
@@ -240,9 +240,9 @@ namespace Hearthstone
         {
             if (station == null) return false;
             string name = station.m_name ?? string.Empty;
-            string go = station.name ?? string.Empty;
+            string objectName = station.name ?? string.Empty;
             return name.IndexOf("workbench", StringComparison.OrdinalIgnoreCase) >= 0
-                || go.IndexOf("workbench", StringComparison.OrdinalIgnoreCase) >= 0;
+                || objectName.IndexOf("workbench", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>
@@ -680,8 +680,8 @@ namespace Hearthstone
                 odb.m_recipes.Add(recipe);
 
             Recipe = recipe;
-            string ws = workbench != null ? workbench.name + " / " + workbench.m_name : "NULL";
-            Plugin.Log.LogInfo("Hearthstone recipe OK. Station=" + ws);
+            string stationName = workbench != null ? workbench.name + " / " + workbench.m_name : "NULL";
+            Plugin.Log.LogInfo("Hearthstone recipe OK. Station=" + stationName);
         }
 
         private static Piece.Requirement NewReq(GameObject prefab, int amount) => new Piece.Requirement
